@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void StartWithUnreachableServerSaysSoAndDisablesInstall()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        string dir = Site.Temp();
+        File.WriteAllText(Path.Combine(dir, "launcher.ini"), "manifest_url = http://127.0.0.1:" + closedPort + "/manifest.json\n");
+
+        using (var form = new LauncherForm(LauncherConfig.Load(Path.Combine(dir, "launcher.ini")), dir))
+        {
+            form.Show();
+            Label status = null;
+            Assert.True(Site.PumpUntil(() => (status = form.Controls.OfType<Label>().FirstOrDefault(l => l.Text.Contains("cannot reach update server"))) != null));
+            Assert.False(form.Controls.OfType<Button>().Single(b => b.Text == "INSTALL").Enabled);
+        }
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void SavedInstallFolderComesBackAtTheNextStart()
+    {
+        string dir = Site.Temp(), ini = Path.Combine(dir, "launcher.ini");
+        LauncherConfig cfg = LauncherConfig.Load(ini);
+        Assert.Equal(dir, LauncherConfig.ResolveInstallRoot(cfg, dir));
+
+        cfg.installDir = "/games/l2";
+        cfg.discordAppId = "123";
+        cfg.Save(ini);
+        LauncherConfig again = LauncherConfig.Load(ini);
+        Assert.Equal("/games/l2", LauncherConfig.ResolveInstallRoot(again, dir));
+        Assert.Equal("123", again.discordAppId);
+        Assert.Equal(cfg.manifestUrl, again.manifestUrl);
+        Assert.Equal("system/L2.exe", again.gameExe);
+        Assert.Equal("", again.signatureUrl);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void OnlyTheTrustedKeysSignatureOverTheExactBytesVerifies()
+    {
+        var key = new RSACryptoServiceProvider(2048);
+        byte[] data = Encoding.UTF8.GetBytes("{\"version\":\"1\",\"files\":[]}");
+        byte[] sig = key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        try
+        {
+            ManifestSignature.KeyXml = key.ToXmlString(false);
+            Assert.True(ManifestSignature.Verify(data, sig));
+
+            byte[] changed = (byte[])data.Clone();
+            changed[3] ^= 1;
+            Assert.False(ManifestSignature.Verify(changed, sig));
+            Assert.False(ManifestSignature.Verify(data, new byte[] { 1, 2, 3 }));
+
+            ManifestSignature.KeyXml = new RSACryptoServiceProvider(2048).ToXmlString(false);
+            Assert.False(ManifestSignature.Verify(data, sig));
+        }
+        finally { ManifestSignature.KeyXml = ManifestKey.PublicKeyXml; }
+        Assert.False(ManifestSignature.Verify(data, sig));
+    }
+}
