@@ -19,8 +19,7 @@ sealed class Site : IDisposable
 {
     public readonly string Served = Temp(), Install = Temp();
     public readonly int Port;
-    /// <summary>The server's request log: one line per request with its status code.</summary>
-    public readonly StringBuilder Requests = new StringBuilder();
+    readonly StringBuilder _requests = new StringBuilder();
     readonly RSACryptoServiceProvider _key;
     readonly Process _server;
 
@@ -28,12 +27,18 @@ sealed class Site : IDisposable
     {
         _key = key;
         _server = StartStub("python3", Path.Combine(RepoRoot, "stubs", "update-server.py") + " " + Served + " 0");
-        _server.ErrorDataReceived += (s, e) => { lock (Requests) Requests.AppendLine(e.Data); };
+        _server.ErrorDataReceived += (s, e) => { lock (_requests) _requests.AppendLine(e.Data); };
         _server.BeginErrorReadLine();
         Port = int.Parse(_server.StandardOutput.ReadLine());
     }
 
     public string ManifestUrl { get { return "http://127.0.0.1:" + Port + "/manifest.json"; } }
+
+    /// <summary>True once the server's request log (a line per request, with its status) holds text.</summary>
+    public bool Logged(string text)
+    {
+        return SpinWait.SpinUntil(() => { lock (_requests) return _requests.ToString().Contains(text); }, 5000);
+    }
 
     public Updater NewUpdater() { return new Updater(Install, ManifestUrl, ""); }
 
