@@ -22,8 +22,7 @@ public class StartTests
         using (var form = new LauncherForm(LauncherConfig.Load(Path.Combine(dir, "launcher.ini")), dir))
         {
             form.Show();
-            Label status = null;
-            Assert.True(Site.PumpUntil(() => (status = form.Controls.OfType<Label>().FirstOrDefault(l => l.Text.Contains("cannot reach update server"))) != null));
+            Assert.True(Site.PumpUntil(() => form.Controls.OfType<Label>().Any(l => l.Text.Contains("cannot reach update server"))));
             Assert.False(form.Controls.OfType<Button>().Single(b => b.Text == "INSTALL").Enabled);
         }
         Directory.Delete(dir, true);

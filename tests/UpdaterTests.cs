@@ -30,11 +30,12 @@ public class UpdaterTests
         using (Site s = NewSite())
         {
             List<FileEntry> files = Game(s);
-            s.Publish("1", files, new List<FileEntry> { s.Serve("system/l2.ini", "defaults") });
+            FileEntry ini = s.Serve("system/l2.ini", "defaults");
+            s.Publish("1", files, new List<FileEntry> { ini });
             Updater u = s.NewUpdater();
             string err;
             Assert.True(u.LoadSignedManifest(out err), err);
-            Assert.Equal(files.Sum(f => f.size) + 8, u.BuildPlan(true).Sum(f => f.size));
+            Assert.Equal(files.Sum(f => f.size) + ini.size, u.BuildPlan(true).Sum(f => f.size));
 
             int reports = 0;
             u.Progress += p => Interlocked.Increment(ref reports);
