@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -17,7 +16,7 @@ public class ProgressBarEx : Control
     public float Value
     {
         get { return _value; }
-        set { _value = Math.Max(0f, Math.Min(1f, value)); Invalidate(); }
+        set { _value = value; Invalidate(); }
     }
 
     protected override void OnPaint(PaintEventArgs e)

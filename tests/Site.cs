@@ -32,15 +32,13 @@ sealed class Site : IDisposable
         Port = int.Parse(_server.StandardOutput.ReadLine());
     }
 
-    public string ManifestUrl { get { return "http://127.0.0.1:" + Port + "/manifest.json"; } }
-
     /// <summary>True once the server's request log (a line per request, with its status) holds text.</summary>
     public bool Logged(string text)
     {
         return SpinWait.SpinUntil(() => { lock (_requests) return _requests.ToString().Contains(text); }, 5000);
     }
 
-    public Updater NewUpdater() { return new Updater(Install, ManifestUrl, ""); }
+    public Updater NewUpdater() { return new Updater(Install, "http://127.0.0.1:" + Port + "/manifest.json", ""); }
 
     /// <summary>Puts content under files/ on the server and gives its manifest entry.</summary>
     public FileEntry Serve(string path, string content, bool critical = false)
