@@ -17,7 +17,7 @@ public class LauncherConfig
     public string discordInvite = "";
     public string facebook = "";
     public string forum = "";
-    public string website = "https://www.syvator.org";
+    public string website = "";
 
     public static LauncherConfig Load(string path)
     {

@@ -46,14 +46,14 @@ public class GameTests
             Assert.True(presence.Connect());
             Assert.Contains("\"client_id\":\"4242\"", discord.StandardOutput.ReadLine());
 
-            Assert.True(presence.SetActivity("SyvaTor", "Play www.syvator.org", "Play", "https://www.syvator.org", "logo", "SyvaTor"));
+            Assert.True(presence.SetActivity("Example Quest", "Play at example.org", "Play", "https://example.org/play", "logo", "Example Quest"));
             dynamic first = Activity(discord);
-            Assert.Equal("SyvaTor", first["details"]);
-            Assert.Equal("Play www.syvator.org", first["state"]);
+            Assert.Equal("Example Quest", first["details"]);
+            Assert.Equal("Play at example.org", first["state"]);
             Assert.Equal("logo", first["assets"]["large_image"]);
-            Assert.Equal("https://www.syvator.org", first["buttons"][0]["url"]);
+            Assert.Equal("https://example.org/play", first["buttons"][0]["url"]);
 
-            Assert.True(presence.SetActivity("SyvaTor", "Play www.syvator.org", "Play", "", "logo", "SyvaTor"));
+            Assert.True(presence.SetActivity("Example Quest", "Play at example.org", "Play", "", "logo", "Example Quest"));
             dynamic second = Activity(discord);
             Assert.Equal(first["timestamps"]["start"], second["timestamps"]["start"]);
             Assert.False(second.ContainsKey("buttons"));
