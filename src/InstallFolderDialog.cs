@@ -181,8 +181,10 @@ public class InstallFolderDialog : Form
         try
         {
             // Trailing separators are removed so "D:\Games\" and "D:\Games" give the same folder.
-            // "D:\" becomes "D:".
-            folder = Path.GetFullPath(folder).TrimEnd('\\', '/');
+            // A root keeps its separator: "D:\" stays "D:\", as "D:" alone means that drive's
+            // current folder.
+            folder = Path.GetFullPath(folder);
+            if (folder.Length > Path.GetPathRoot(folder).Length) folder = folder.TrimEnd('\\', '/');
         }
         catch
         {
@@ -191,13 +193,13 @@ public class InstallFolderDialog : Form
         }
         string root = null;
         try { root = Path.GetPathRoot(folder); } catch { }
-        // Catches a drive root. For "D:\" the root trims to "D:", which equals folder, so
-        // confirmation is asked. Answering No keeps the dialog open.
-        if (root != null && string.Equals(root.TrimEnd('\\', '/'), folder, StringComparison.OrdinalIgnoreCase))
+        // Catches a drive root. For "D:\" the root equals folder, so confirmation is asked.
+        // Answering No keeps the dialog open.
+        if (root != null && string.Equals(root, folder, StringComparison.OrdinalIgnoreCase))
         {
             DialogResult answer = MessageBox.Show(this,
                 "Install directly into " + folder + "?\n\n" +
-                "A folder like " + folder + "\\L2Elnedex is cleaner.",
+                "A folder like " + folder.TrimEnd('\\', '/') + "\\L2Elnedex is cleaner.",
                 "Install L2Elnedex", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (answer != DialogResult.Yes) return;
         }

@@ -24,6 +24,21 @@ public class InstallFolderDialogTests
             Assert.Equal(DialogResult.OK, dlg.DialogResult);
             Assert.Equal(Path.Combine(dir, "game"), dlg.SelectedFolder);
         }
+        using (var dlg = new InstallFolderDialog(dir, 1000, 10))
+        {
+            dlg.Show();
+            dlg.Controls.OfType<TextBox>().Single().Text = "/";
+            var answerYes = new Timer { Interval = 100 };
+            answerYes.Tick += delegate
+            {
+                Button yes = Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == "Yes");
+                if (yes != null) { answerYes.Stop(); yes.PerformClick(); }
+            };
+            answerYes.Start();
+            InstallButton(dlg).PerformClick();
+            answerYes.Stop();
+            Assert.Equal(Path.GetPathRoot(dir), dlg.SelectedFolder);
+        }
         Directory.Delete(dir, true);
     }
 }
