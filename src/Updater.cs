@@ -346,6 +346,18 @@ public class Updater
         DateTime speedStamp = DateTime.UtcNow;
         long speedDone = 0;
         double speedValue = 0;
+        // A backup made for another manifest version is dropped first, so Rollback restores only
+        // the copies from before this update. A retry of the same version keeps what it saved.
+        string backupVersion = _backupDir + ".version";
+        try
+        {
+            if (!File.Exists(backupVersion) || File.ReadAllText(backupVersion) != Manifest.version)
+            {
+                if (Directory.Exists(_backupDir)) Directory.Delete(_backupDir, true);
+                File.WriteAllText(backupVersion, Manifest.version);
+            }
+        }
+        catch { }
         _running = true;
         // Between 1 and 6 download workers, never more than there are files.
         int threads = Math.Min(6, Math.Max(1, count));
@@ -429,8 +441,8 @@ public class Updater
                             if (attempt == 0) LogLine("Checksum mismatch for " + f.path + " - downloading it again from scratch");
                             else throw new Exception("Checksum mismatch for " + f.path);
                         }
-                        // This overwrites any backup of the same path from an earlier update, so
-                        // the backup keeps the copy from just before this replace.
+                        // This overwrites any backup of the same path from an earlier run of this
+                        // update, so the backup keeps the copy from just before this replace.
                         Backup(local, f.path);
                         Replace(tmp, local);
                         FileInfo fi = new FileInfo(local);
@@ -465,7 +477,9 @@ public class Updater
         }
         foreach (Thread t in ts) t.Join();
         _running = false;
-        // Opening the gate keeps a pause left over from this run from blocking the next one.
+        // Clearing the pause and opening the gate keep a pause left over from this run from
+        // blocking the next one or turning its retries into an endless loop.
+        _paused = false;
         _gate.Set();
         SaveCache();
         // Only the first worker error is rethrown, as a message.

@@ -77,14 +77,22 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void RollbackRestoresTheOldCopyAndDropsTheCache()
+    public void RollbackRestoresTheCopiesFromBeforeTheLastUpdateAloneAndDropsTheCache()
     {
         using (Site s = NewSite())
         {
-            Updater u = InstallThenUpdateReadme(s, new List<string>());
+            InstallThenUpdateReadme(s, new List<string>());
+            List<FileEntry> files = Game(s);
+            files[1] = s.Serve("system/data/a.dat", new string('b', 300000));
+            files[2] = s.Serve("readme.txt", "readme v2");
+            s.Publish("3", files);
+            Updater u = s.NewUpdater();
+            string err;
+            Assert.True(u.Run(false, out err), err);
             Assert.True(u.HasBackup());
             Assert.Equal(1, u.Rollback());
-            Assert.Equal("readme v1", File.ReadAllText(s.Local("readme.txt")));
+            Assert.Equal(new string('a', 300000), File.ReadAllText(s.Local("system/data/a.dat")));
+            Assert.Equal("readme v2", File.ReadAllText(s.Local("readme.txt")));
             Assert.False(File.Exists(u.CacheFile));
         }
     }
