@@ -271,10 +271,10 @@ public class LauncherForm : Form
         // drag the window by its empty areas
         MouseDown += DragWindow;
         // Runs after every control is added. Only labels and the logo get the drag handler, so
-        // buttons keep their normal click behaviour.
+        // buttons keep their normal click behaviour, and so does the install-folder label.
         foreach (Control c in Controls)
         {
-            if (c is Label) c.MouseDown += DragWindow;
+            if (c is Label && c != _installPath) c.MouseDown += DragWindow;
             if (c == logo) c.MouseDown += DragWindow;
         }
     }
@@ -454,9 +454,10 @@ public class LauncherForm : Form
         // Read and cleared first, so a check started later from PlayGame sets its own flag.
         bool toPlay = _playAfterCheck;
         _playAfterCheck = false;
-        // Only a successful check refreshes the timestamp, so after a failure the next PLAY still
-        // counts as stale.
-        if (ok) _lastCheckUtc = DateTime.UtcNow;
+        // A successful check refreshes the timestamp, and so does a failed one made for PLAY, so
+        // the next PLAY starts the game instead of checking again. After a failed plain check the
+        // next PLAY still counts as stale.
+        if (ok || toPlay) _lastCheckUtc = DateTime.UtcNow;
         _busy = false;
         SetButtons(true);
         if (ok)
@@ -507,8 +508,9 @@ public class LauncherForm : Form
         _rollback.Enabled = _updater != null && _updater.HasBackup();
         _bar.Value = ok ? 1 : 0;
 
-        // the "this check was for starting the game" path continues to PlayGame
-        if (toPlay && !_closed && GameInstalled())
+        // the "this check was for starting the game" path continues to PlayGame. A failed check
+        // that loaded the manifest stops here, as PlayGame could start the same check again.
+        if (toPlay && !_closed && GameInstalled() && (ok || _updater == null || _updater.Manifest == null))
             PlayGame();
     }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -26,6 +28,36 @@ public class StartTests
             Assert.False(form.Controls.OfType<Button>().Single(b => b.Text == "INSTALL").Enabled);
         }
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void PlayAfterAFailedUpdateChecksOnceAndThenStartsTheGame()
+    {
+        var key = new RSACryptoServiceProvider(2048);
+        ManifestSignature.KeyXml = key.ToXmlString(false);
+        using (Site s = new Site(key))
+        {
+            var files = new List<FileEntry> { s.Serve("system/L2.exe", "client exe", true) };
+            s.InstallAll(files);
+            files.Add(s.Serve("gone.dat", "not served"));
+            File.Delete(Path.Combine(s.Served, "files", "gone.dat"));
+            s.Publish("2", files);
+            string ini = Path.Combine(s.Install, "launcher.ini");
+            File.WriteAllText(ini, "manifest_url = http://127.0.0.1:" + s.Port + "/manifest.json\n");
+
+            using (var form = new LauncherForm(LauncherConfig.Load(ini), s.Install))
+            {
+                form.Show();
+                Button play = null;
+                Func<string, bool> settled = text => form.Controls.OfType<Label>().Any(l => l.Text.StartsWith(text)) &&
+                    (play = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "PLAY" && b.Enabled)) != null;
+                Assert.True(Site.PumpUntil(() => settled("Update check failed")));
+                play.PerformClick();
+                Assert.True(Site.PumpUntil(() => settled("Update check failed")));
+                play.PerformClick();
+                Assert.True(Site.PumpUntil(() => form.Controls.OfType<Label>().Any(l => l.Text.StartsWith("Game running") || l.Text.StartsWith("Cannot start game"))));
+            }
+        }
     }
 
     [Fact]
