@@ -33,9 +33,7 @@ public class StartTests
     [Fact]
     public void PlayAfterAFailedUpdateChecksOnceAndThenStartsTheGame()
     {
-        var key = new RSACryptoServiceProvider(2048);
-        ManifestSignature.KeyXml = key.ToXmlString(false);
-        using (Site s = new Site(key))
+        using (Site s = UpdaterTests.NewSite())
         {
             var files = new List<FileEntry> { s.Serve("system/L2.exe", "client exe", true) };
             s.InstallAll(files);

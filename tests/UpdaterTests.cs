@@ -7,7 +7,7 @@ using Xunit;
 
 public class UpdaterTests
 {
-    static Site NewSite()
+    internal static Site NewSite()
     {
         var key = new RSACryptoServiceProvider(2048);
         ManifestSignature.KeyXml = key.ToXmlString(false);
