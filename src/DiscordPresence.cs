@@ -122,9 +122,8 @@ public class DiscordPresence : IDisposable
         if (old != null)
         {
             // Fermeture hors thread appelant : le Dispose du pipe peut bloquer.
-            var toClose = old;
             // A background thread, so a blocked Dispose never keeps the process alive at exit.
-            var t = new Thread(delegate() { try { toClose.Dispose(); } catch { } });
+            var t = new Thread(delegate() { try { old.Dispose(); } catch { } });
             t.IsBackground = true;
             t.Start();
         }
