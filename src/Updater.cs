@@ -196,7 +196,7 @@ public class Updater
         {
             byte[] sjson = DownloadBytes(surl);
             var ss = new System.Web.Script.Serialization.JavaScriptSerializer();
-            SignatureFile s = ss.Deserialize<SignatureFile>(System.Text.Encoding.UTF8.GetString(sjson));
+            SignatureFile s = ss.Deserialize<SignatureFile>(Encoding.UTF8.GetString(sjson));
             if (s == null || string.IsNullOrEmpty(s.sig)) throw new Exception("empty signature");
             sig = Convert.FromBase64String(s.sig);
         }
@@ -446,7 +446,6 @@ public class Updater
                         Backup(local, f.path);
                         Replace(tmp, local);
                         FileInfo fi = new FileInfo(local);
-                        bool saveNow = false;
                         lock (_sync)
                         {
                             // The entry uses the timestamp of the replaced file, so the next check
@@ -460,8 +459,7 @@ public class Updater
                             completedBytes += f.size;
                             // The cache is saved every 25 finished files, so an interrupted run
                             // keeps what it has verified.
-                            if (++cacheDirty >= 25) { cacheDirty = 0; saveNow = true; }
-                            if (saveNow) SaveCache();
+                            if (++cacheDirty >= 25) { cacheDirty = 0; SaveCache(); }
                         }
                         LogLine("Updated: " + f.path);
                     }
@@ -651,7 +649,7 @@ public class Updater
                 if (_paused) { attempt = 0; continue; }
                 WebException wex = ex as WebException;
                 HttpWebResponse resp = (wex != null && wex.Response != null) ? wex.Response as HttpWebResponse : null;
-                HttpStatusCode code = (HttpStatusCode)(resp != null ? (int)resp.StatusCode : 0);
+                HttpStatusCode code = resp != null ? resp.StatusCode : 0;
                 // A 416 means the partial file no longer fits, so it is deleted and fetched whole.
                 // After two such restarts the download fails.
                 if (code == HttpStatusCode.RequestedRangeNotSatisfiable)
